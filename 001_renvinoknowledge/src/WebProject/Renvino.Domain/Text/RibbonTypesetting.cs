@@ -1,0 +1,8 @@
+namespace Renvino.Domain.Text;
+
+public enum RibbonGlyphScaleKind
+{
+    Normal,
+    Shrink,
+    Enlarge
+}
