@@ -324,10 +324,10 @@ public sealed class TsplMono1JobBuilder
                     ? rotatedRow![column]
                     : artifact.BitmapBytes[logicalRow + column];
                 byte logicalBits = isLastColumn ? (byte)(logicalByte & lastMask) : logicalByte;
-                byte output = polarity == BitmapPolarity.OneIsBlack
+                byte output = polarity == BitmapPolarity.WhiteZeroBlackOne
                     ? logicalBits
                     : (byte)~logicalBits;
-                if (polarity != BitmapPolarity.OneIsBlack && isLastColumn && validBits != 0)
+                if (polarity != BitmapPolarity.WhiteZeroBlackOne && isLastColumn && validBits != 0)
                 {
                     output |= (byte)~lastMask;
                 }

@@ -49,7 +49,7 @@ public sealed class LayoutPlanner
             case GapPolicy.StartGap:
                 cursorY += extra / 2;
                 break;
-            case GapPolicy.SplitGaps:
+            case GapPolicy.Distributed:
             case GapPolicy.FitEnds:
                 if (outer.Count > 1) perGapExtra = extra / (outer.Count - 1);
                 else cursorY += extra / 2;

@@ -1,6 +1,6 @@
 using System.Globalization;
 using System.Security.Cryptography;
-using NativeTypesettingCore;
+using static Renvino.Typesetting.V2.NativeTypesettingCore;
 
 namespace Renvino.Typesetting.V2;
 

@@ -54,7 +54,7 @@ public sealed record RibbonLayoutSpec
     public required long LaceRightUm { get; init; }
     public int LetterGapPermille { get; init; } = 100;
     public int CompoundGapPermille { get; init; } = 100;
-    public GapPolicy GapPolicy { get; init; } = GapPolicy.AtMostOneLetter;
+    public GapPolicy GapPolicy { get; init; } = GapPolicy.Compact;
 
     public long PrintableWidthUm => TotalWidthUm - LaceLeftUm - LaceRightUm;
     public long PrintableHeightUm => TotalLengthUm - TopMarginUm - BottomMarginUm;

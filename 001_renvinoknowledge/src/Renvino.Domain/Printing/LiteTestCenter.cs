@@ -70,7 +70,7 @@ public sealed class LiteTestCenterWorkflow
         {
             throw new ArgumentOutOfRangeException(nameof(ribbonWidthMm), "LITE 1차 버전은 38mm와 45mm만 지원합니다.");
         }
-        if (protocol is LiteProtocolCandidate.None or LiteProtocolCandidate.WindowsGdi)
+        if (protocol is LiteProtocolCandidate.Unknown or LiteProtocolCandidate.WindowsGdi)
         {
             throw new ArgumentOutOfRangeException(nameof(protocol), "시험 출력이 구현된 프로토콜을 선택해야 합니다.");
         }

@@ -119,7 +119,7 @@ public static class RibbonTextMarkupParser
         var writingMode = segments.Count == 1 && segments[0].WritingMode == WritingMode.Horizontal
             ? WritingMode.Horizontal
             : WritingMode.Vertical;
-        parsed = new ParsedRibbonText(groups, writingMode, hasTwoLine ? TwoLineDirection.RightThenLeft : TwoLineDirection.None, writingMode == WritingMode.Horizontal ? null : segments);
+        parsed = new ParsedRibbonText(groups, writingMode, hasTwoLine ? TwoLineDirection.RightToLeft : TwoLineDirection.None, writingMode == WritingMode.Horizontal ? null : segments);
         return true;
     }
 

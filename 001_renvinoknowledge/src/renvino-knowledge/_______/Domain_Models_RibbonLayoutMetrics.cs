@@ -1,5 +1,3 @@
-using Renvino.Domain.BilingualText;
-
 namespace Renvino.Domain.Models;
 
 public sealed record RibbonLayoutMetrics(

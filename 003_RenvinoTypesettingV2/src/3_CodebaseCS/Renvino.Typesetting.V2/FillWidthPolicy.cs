@@ -10,4 +10,6 @@ public enum GapPolicy
     Distributed,
 
     FitEnds,
+
+    StartGap,
 }

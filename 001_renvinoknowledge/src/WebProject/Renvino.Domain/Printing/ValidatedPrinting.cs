@@ -14,30 +14,3 @@ public enum LiteProtocolCandidate
     EscPos,
     WindowsGdi
 }
-
-public enum LiteValidatedProfileStatus
-{
-    Ready,
-    RecheckRequired,
-    Disabled
-}
-
-public enum LiteTestCenterStep
-{
-    Preflight,
-    Connection,
-    HorizontalAlignment,
-    DensityAndSpeed,
-    FeedLength,
-    CutAndFold,
-    ScaledWreath,
-    FinalOneMeter
-}
-
-public enum LiteTestStepStatus
-{
-    Locked,
-    Ready,
-    Passed,
-    Failed
-}

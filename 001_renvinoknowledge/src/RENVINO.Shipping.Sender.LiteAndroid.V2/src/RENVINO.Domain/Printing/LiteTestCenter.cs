@@ -1,7 +1,0 @@
-namespace Renvino.Domain.Printing;
-
-public sealed record LiteTestStepSnapshot(
-    LiteTestCenterStep Step,
-    LiteTestStepStatus Status,
-    DateTimeOffset? CompletedAt,
-    string Note);
