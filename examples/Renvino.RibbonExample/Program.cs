@@ -27,7 +27,7 @@ public static class Program
             Run(args[0], args[1], args[2], args[3]);
             return 0;
         }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or DllNotFoundException
+        catch (Exception exception) when (exception is IOException or InvalidDataException or UnauthorizedAccessException or DllNotFoundException
             or InvalidOperationException or ArgumentException or NotSupportedException)
         {
             Console.Error.WriteLine(exception.Message);

@@ -31,7 +31,11 @@ public class ExampleTests
     [Fact]
     public void Example_EndsWithTheCodesMessageOnAMistake()
     {
-        Assert.Equal(1, Program.Main(["/nonexistent/font.ttf", "가", "나", Path.GetTempFileName()]));
+        var notAFont = Path.GetTempFileName();
+        File.WriteAllText(notAFont, "not a font");
+        Assert.Equal(1, Program.Main(["/nonexistent/font.ttf", "가", "나", notAFont]));
+        Assert.Equal(1, Program.Main([notAFont, "가", "나", notAFont]));
+        File.Delete(notAFont);
         Assert.Equal(2, Program.Main([]));
     }
 }

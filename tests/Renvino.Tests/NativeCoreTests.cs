@@ -110,22 +110,12 @@ public class NativeCoreTests : IClassFixture<UnBatang>
 public class NativeRenderArtifactTests : IClassFixture<UnBatang>
 {
     private static readonly RasterProfile Raster = new("xp-203", 203, 203, "mono1", "oneIsBlack", 180);
-    private static readonly RibbonLayoutSpec Spec = new()
-    {
-        TotalWidthUm = 38_000,
-        TotalLengthUm = 350_000,
-        TopMarginUm = 100_000,
-        BottomMarginUm = 50_000,
-        LaceLeftUm = 10_000,
-        LaceRightUm = 10_000,
-    };
-
     private readonly UnBatang _font;
 
     public NativeRenderArtifactTests(UnBatang font) => _font = font;
 
     private LayoutPlan Plan(string text) =>
-        new RibbonLayoutAdapter(_font.Metrics).CreatePlan(text, TypesettingDialects.RenvinoLegacyV1, _font.Profile, Spec);
+        new RibbonLayoutAdapter(_font.Metrics).CreatePlan(text, TypesettingDialects.RenvinoLegacyV1, _font.Profile, UnBatang.Florap38Spec);
 
     private RenderArtifact Build(LayoutPlan plan, FontProfile? profile = null) =>
         new NativeRenderArtifactBuilder(_font.Face, _font.Metrics).Build(plan, profile ?? _font.Profile, Raster);

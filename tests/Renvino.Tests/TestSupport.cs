@@ -10,6 +10,17 @@ public sealed class UnBatang : IDisposable
     public const string FontPath = "/usr/share/fonts/truetype/unfonts-core/UnBatang.ttf";
     public static readonly string LibraryPath = Path.Combine(AppContext.BaseDirectory, DefaultLibraryName);
 
+    /// <summary>The default preset's side (플로랩 감열 38mm) as the V2 layout sees it.</summary>
+    public static readonly RibbonLayoutSpec Florap38Spec = new()
+    {
+        TotalWidthUm = 38_000,
+        TotalLengthUm = 350_000,
+        TopMarginUm = 100_000,
+        BottomMarginUm = 50_000,
+        LaceLeftUm = 10_000,
+        LaceRightUm = 10_000,
+    };
+
     public UnBatang()
     {
         var bytes = File.ReadAllBytes(FontPath);

@@ -116,15 +116,7 @@ public class LayoutPlannerTests : IClassFixture<UnBatang>
     [Fact]
     public void RibbonLayoutAdapter_PlacesShapedGlyphsInsideThePrintableArea()
     {
-        var spec = new RibbonLayoutSpec
-        {
-            TotalWidthUm = 38_000,
-            TotalLengthUm = 350_000,
-            TopMarginUm = 100_000,
-            BottomMarginUm = 50_000,
-            LaceLeftUm = 10_000,
-            LaceRightUm = 10_000,
-        };
+        var spec = UnBatang.Florap38Spec;
         var adapter = new RibbonLayoutAdapter(_font.Metrics);
         var plan = adapter.CreatePlan("<주식회사> 플로랩", TypesettingDialects.RenvinoLegacyV1, _font.Profile, spec);
 
