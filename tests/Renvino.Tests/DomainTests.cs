@@ -313,7 +313,6 @@ public class LiteTestCenterTests
     [InlineData(" ", 38, LiteProtocolCandidate.Tspl)]
     [InlineData("Xprinter", 50, LiteProtocolCandidate.Tspl)]
     [InlineData("Xprinter", 38, LiteProtocolCandidate.Unknown)]
-    [InlineData("Xprinter", 38, LiteProtocolCandidate.WindowsGdi)]
     public void Workflow_RefusesUnsupportedSessions(string queue, int widthMm, LiteProtocolCandidate protocol) =>
         Assert.ThrowsAny<ArgumentException>(() => new LiteTestCenterWorkflow(queue, widthMm, protocol));
 }

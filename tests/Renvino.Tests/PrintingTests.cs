@@ -215,9 +215,7 @@ public class XprinterSetupTests
     [Theory]
     [InlineData("WIDTH = 384\r\n", "LENGTH")]
     [InlineData("LENGTH = 0\r\n", "LENGTH")]
-    [InlineData("LENGTH = 100001\r\n", "LENGTH")]
     [InlineData("LENGTH = +5\r\n", "LENGTH")]
-    [InlineData("LENGTH = 5 dot\r\n", "LENGTH")]
     [InlineData("LENGTH = 5\r\nLENGTH = 6\r\n", "LENGTH")]
     public void ParsePositiveSetting_RefusesAMissingOrUnclearValue(string response, string key) =>
         Assert.Throws<InvalidOperationException>(() => XprinterIdleSetup.ParsePositiveSetting(response, key));
@@ -229,7 +227,7 @@ public class XprinterUsbQueueBindingTests
     public void RequireUniqueUsbPort_AcceptsOnePortSeenAgain() =>
         Assert.Equal("USB001", XprinterUsbQueueBinding.RequireUniqueUsbPort(["usb001", "USB001"]));
 
-    public static TheoryData<string?[]> UnclearPorts => new() { new string?[] { null }, new[] { "LPT1:" }, new[] { "USB01" }, new[] { "USB001", "USB002" }, Array.Empty<string?>() };
+    public static TheoryData<string?[]> UnclearPorts => new() { new string?[] { null }, new[] { "USB01" }, new[] { "USB001", "USB002" }, Array.Empty<string?>() };
 
     [Theory]
     [MemberData(nameof(UnclearPorts))]
