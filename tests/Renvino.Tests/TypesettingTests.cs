@@ -213,13 +213,14 @@ public class RenderArtifactTests
 {
     private static readonly RasterProfile Raster = new("test-203", 203, 203, "mono1", "oneIsBlack", 128);
 
-    private static LayoutPlan Plan() =>
-        new LayoutPlanner(new FixedGlyphMetrics()).CreatePlan(TypesettingV2Parser.Parse("가", TypesettingDialects.RenvinoLegacyV1), new LayoutRequest
+    private static LayoutPlan Plan(string text = "가", long printableTop = 5_000, GapPolicy policy = GapPolicy.Compact) =>
+        new LayoutPlanner(new FixedGlyphMetrics()).CreatePlan(TypesettingV2Parser.Parse(text, TypesettingDialects.RenvinoLegacyV1), new LayoutRequest
         {
             LayoutProfileId = "test",
             CanvasUm = new SizeUm(40_000, 50_000),
-            PrintableRectUm = new RectUm(5_000, 5_000, 30_000, 40_000),
+            PrintableRectUm = new RectUm(5_000, printableTop, 30_000, 40_000),
             FontProfile = FixedGlyphMetrics.Profile,
+            GapPolicy = policy,
         });
 
     private static bool IsBlack(RenderArtifact artifact, int x, int y) =>
@@ -240,6 +241,11 @@ public class RenderArtifactTests
         Assert.False(IsBlack(artifact, left + 10, top + 10));
         Assert.False(IsBlack(artifact, left - 1, top));
         Assert.Equal(plan.ContentHash, artifact.Metadata.LayoutPlanHash);
+
+        // FitEnds lifts the first cell above a canvas without a top margin; its outline is cut at row 0.
+        var lifted = Plan("가나", 0, GapPolicy.FitEnds);
+        Assert.True(lifted.GlyphPlacements[0].CellRectUm.Y < 0);
+        Assert.True(IsBlack(ContractGeometryRasterizer.Rasterize(lifted, Raster), RenderArtifactFactory.UmToDots(lifted.GlyphPlacements[0].CellRectUm.X, 203), 0));
     }
 
     [Fact]

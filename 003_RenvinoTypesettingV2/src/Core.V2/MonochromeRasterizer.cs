@@ -43,7 +43,7 @@ public static class ContractGeometryRasterizer
         public void DrawRect(RectUm rect, int dpiX, int dpiY)
         {
             var x0 = Math.Clamp(RenderArtifactFactory.UmToDots(rect.X, dpiX), 0, _width - 1);
-            var y0 = Math.Clamp(RenderArtifactFactory.UmToDots(rect.Y, dpiY), 0, _height - 1);
+            var y0 = Math.Clamp(RenderArtifactFactory.UmToDots(Math.Max(0, rect.Y), dpiY), 0, _height - 1);
             var x1 = Math.Clamp(RenderArtifactFactory.UmToDots(rect.X + rect.Width, dpiX) - 1, x0, _width - 1);
             var y1 = Math.Clamp(RenderArtifactFactory.UmToDots(rect.Y + rect.Height, dpiY) - 1, y0, _height - 1);
             for (var x = x0; x <= x1; x++)
