@@ -2,7 +2,7 @@ namespace Renvino.Domain.Models;
 
 public static class BuiltInRibbonPresetCatalog
 {
-    public static RibbonSizePreset Default => All.Single(preset => preset.Name == "플로랩 감열 38mm");
+    public static RibbonSizePreset Default => All.Single(preset => preset.Name == RibbonSizePresetCatalog.DefaultPresetName);
 
     private static RibbonSizePreset Create(
         string name,

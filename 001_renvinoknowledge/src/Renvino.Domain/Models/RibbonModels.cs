@@ -44,10 +44,10 @@ public sealed class RibbonSideSettings
     public TwoLineDirection TwoLineDirection { get; set; } = TwoLineDirection.None;
     public AutoFitMode AutoFitMode { get; set; }
 
-    /// <summary>W5: TotalWidthMm에서 좌·우 레이스(실제 출력에서 제외되는 영역)를 뺀 인쇄 가능 폭.</summary>
+    /// <summary>TotalWidthMm에서 좌·우 레이스(실제 출력에서 제외되는 영역)를 뺀 인쇄 가능 폭.</summary>
     public decimal PrintableWidthMm => Math.Max(0m, TotalWidthMm - LaceLeftMm - LaceRightMm);
 
-    /// <summary>W5: TotalLengthMm에서 상·하단 여백을 뺀 본문 영역 길이. 자동맞춤이 배치할 실제 길이.</summary>
+    /// <summary>TotalLengthMm에서 상·하단 여백을 뺀 본문 영역 길이. 자동맞춤이 배치할 실제 길이.</summary>
     public decimal ContentLengthMm => Math.Max(0m, TotalLengthMm - TopMarginMm - BottomMarginMm);
 
     public IReadOnlyList<string> Validate()

@@ -67,8 +67,8 @@ public static class LiteValidatedProfileIdentity
     public static string Create(string queueName, string driverName, string driverVersion, LiteProtocolCandidate protocol, decimal ribbonWidthMm)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(queueName);
-        var text = new object[] { "renvino-lite-profile-v1", queueName.Trim().ToUpperInvariant(), driverName.Trim().ToUpperInvariant(), driverVersion.Trim().ToUpperInvariant(), protocol, ribbonWidthMm.ToString("0.###", CultureInfo.InvariantCulture) };
-        var joined = string.Join('\n', text);
+        var parts = new object[] { "renvino-lite-profile-v1", queueName.Trim().ToUpperInvariant(), driverName.Trim().ToUpperInvariant(), driverVersion.Trim().ToUpperInvariant(), protocol, ribbonWidthMm.ToString("0.###", CultureInfo.InvariantCulture) };
+        var joined = string.Join('\n', parts);
         var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(joined))).ToLowerInvariant();
         return "lite-" + hash[..20];
     }

@@ -72,6 +72,6 @@ public static class PrinterProfileCatalog
         XprinterXpD4604b
     };
 
-    public static PrinterProfile MatchWindowsQueue(string queueName)
+    public static PrinterProfile? MatchWindowsQueue(string queueName)
         => PrinterDevicePolicy.MatchKnown(queueName, null);
 }

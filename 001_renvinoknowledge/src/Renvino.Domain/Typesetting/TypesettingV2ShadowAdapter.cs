@@ -16,7 +16,7 @@ public sealed class TypesettingV2ShadowAdapter
         string text,
         RibbonSideSettings settings,
         FontProfile fontProfile,
-        string dialect = "renvinoLegacyV1")
+        string dialect = TypesettingDialects.RenvinoLegacyV1)
     {
         ArgumentNullException.ThrowIfNull(settings);
         settings.EnsureValid();
