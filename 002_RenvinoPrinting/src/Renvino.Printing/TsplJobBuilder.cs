@@ -144,8 +144,8 @@ public sealed class TsplJobBuilder
         IReadOnlyList<string> commands,
         IReadOnlyList<string> warnings)
     {
-        decimal widthMm = (decimal)widthDots * 25.4m / profile.DpiX;
-        decimal heightMm = (decimal)heightDots * 25.4m / profile.DpiY;
+        decimal widthMm = widthDots * 25.4m / profile.DpiX;
+        decimal heightMm = heightDots * 25.4m / profile.DpiY;
         return new TsplJob(
             bytes,
             new TsplJobDiagnostics(
@@ -177,8 +177,8 @@ public sealed class TsplJobBuilder
         int heightDots,
         ICollection<string> commands)
     {
-        decimal widthMm = (decimal)widthDots * 25.4m / profile.DpiX;
-        decimal heightMm = (decimal)heightDots * 25.4m / profile.DpiY;
+        decimal widthMm = widthDots * 25.4m / profile.DpiX;
+        decimal heightMm = heightDots * 25.4m / profile.DpiY;
         WriteCommand(
             stream,
             string.Format(

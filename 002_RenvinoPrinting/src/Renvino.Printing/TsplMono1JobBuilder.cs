@@ -179,8 +179,8 @@ public sealed class TsplMono1JobBuilder
         int heightDots,
         ICollection<string> commands)
     {
-        decimal widthMm = (decimal)widthDots * 25.4m / profile.DpiX;
-        decimal heightMm = (decimal)heightDots * 25.4m / profile.DpiY;
+        decimal widthMm = widthDots * 25.4m / profile.DpiX;
+        decimal heightMm = heightDots * 25.4m / profile.DpiY;
         WriteCommand(
             stream,
             FormattableString.Invariant($"SIZE {widthMm:0.0} mm,{heightMm:0.0} mm"),

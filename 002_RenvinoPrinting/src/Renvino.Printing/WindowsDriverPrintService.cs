@@ -72,10 +72,10 @@ public sealed class WindowsDriverPrintService
         // driver renderer preserves these pixels 1:1; it never resizes nor moves content.
         var senderRaster = sender is null
             ? null
-            : TsplBitmapEncoder.CreateRaster(sender, System.Decimal.One).Rotate180();
+            : TsplBitmapEncoder.CreateRaster(sender, decimal.One).Rotate180();
         var occasionRaster = occasion is null
             ? null
-            : TsplBitmapEncoder.CreateRaster(occasion, System.Decimal.One);
+            : TsplBitmapEncoder.CreateRaster(occasion, decimal.One);
         if (senderRaster is null && occasionRaster is null)
         {
             throw new ArgumentException("인쇄할 이미지가 없습니다.");
@@ -126,7 +126,7 @@ public sealed class WindowsDriverPrintService
             int x = (width - raster.Width) / 2;
             for (int row = 0; row < raster.Height; row++)
             {
-                System.Buffer.BlockCopy(
+                Buffer.BlockCopy(
                     raster.Bgra,
                     row * raster.Width * 4,
                     pixels,

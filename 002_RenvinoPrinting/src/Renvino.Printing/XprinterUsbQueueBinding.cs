@@ -23,10 +23,10 @@ public static class XprinterUsbQueueBinding
 			throw new InvalidOperationException("프린터 USB 식별번호가 유효하지 않아 설정하지 않습니다.");
 		EnsurePresentInterface(device);
 		var expected = HardwarePrefix + device.Serial;
-		if (CM_Locate_DevNodeW(out var device0, expected, 0) != Success || !DeviceId(device0).Equals(expected, StringComparison.OrdinalIgnoreCase))
+		if (CM_Locate_DevNodeW(out var deviceNode, expected, 0) != Success || !DeviceId(deviceNode).Equals(expected, StringComparison.OrdinalIgnoreCase))
 			throw new InvalidOperationException("선택한 USB 프린터의 현재 장치 연결을 확인하지 못했습니다.");
-		var error0 = CM_Get_Child(out var node, device0, 0);
-		if (error0 != Success) throw MetadataError("선택한 프린터의 USBPRINT 장치를 찾지 못했습니다.", error0);
+		var childError = CM_Get_Child(out var node, deviceNode, 0);
+		if (childError != Success) throw MetadataError("선택한 프린터의 USBPRINT 장치를 찾지 못했습니다.", childError);
 		var names = new List<string?>();
 		var seenNodes = new HashSet<uint>();
 		for (var count = 0; ; count++)
@@ -41,7 +41,7 @@ public static class XprinterUsbQueueBinding
 				if (!id.StartsWith("USBPRINT\\XPRINTERXP-D4604B\\", StringComparison.OrdinalIgnoreCase))
 					throw new InvalidOperationException("선택한 USB 프린터의 USBPRINT 모델 연결이 일치하지 않습니다.");
 				var parentError = CM_Get_Parent(out var parent, node, 0);
-				if (parentError != Success || parent != device0 || !DeviceId(parent).Equals(expected, StringComparison.OrdinalIgnoreCase))
+				if (parentError != Success || parent != deviceNode || !DeviceId(parent).Equals(expected, StringComparison.OrdinalIgnoreCase))
 					throw new InvalidOperationException("USBPRINT 포트가 선택한 프린터 식별번호에 연결됐는지 확인하지 못했습니다.");
 				try
 				{
