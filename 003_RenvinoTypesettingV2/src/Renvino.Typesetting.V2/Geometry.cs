@@ -1,13 +1,13 @@
 namespace Renvino.Typesetting.V2;
 
-/// <summary>Describes SizeUm: width and height in micrometres.</summary>
+/// <summary>Width and height in micrometres.</summary>
 public sealed record SizeUm(long Width, long Height);
 
-/// <summary>Describes RectUm: top-left origin and size in micrometres, y pointing down.</summary>
+/// <summary>Top-left origin and size in micrometres, y pointing down.</summary>
 public sealed record RectUm(long X, long Y, long Width, long Height);
 
-/// <summary>Describes TransformMatrix: font design units to micrometres, scale terms in parts per million.</summary>
+/// <summary>Font design units to micrometres, scale terms in parts per million.</summary>
 public sealed record TransformMatrix(long M11Ppm, long M12Ppm, long M21Ppm, long M22Ppm, long DxUm, long DyUm);
 
-/// <summary>Describes GlyphAnchor: the source grapheme a placed glyph comes from.</summary>
+/// <summary>The source grapheme a placed glyph comes from.</summary>
 public sealed record GlyphAnchor(string NodeId, int GraphemeIndexInNode, SourceRange SourceRange, string Grapheme);

@@ -6,7 +6,7 @@ using System.Text.Json.Serialization;
 
 namespace Renvino.Typesetting.V2;
 
-/// <summary>OuterAst와 GlyphMetricsSource만으로 결정적 전역 배치를 만든다.</summary>
+/// <summary>AST와 IGlyphMetricsSource만으로 결정적 전역 배치를 만든다.</summary>
 public sealed class LayoutPlanner
 {
     public const string CurrentEngineVersion = "2.0.0";
@@ -355,9 +355,9 @@ public sealed class LayoutPlanner
     {
         var x = Math.Min(left.X, right.X);
         var y = Math.Min(left.Y, right.Y);
-        var right2 = Math.Max(left.X + left.Width, right.X + right.Width);
+        var rightEdge = Math.Max(left.X + left.Width, right.X + right.Width);
         var bottom = Math.Max(left.Y + left.Height, right.Y + right.Height);
-        return new RectUm(x, y, right2 - x, bottom - y);
+        return new RectUm(x, y, rightEdge - x, bottom - y);
     }
 
     private sealed record LocalGlyph(
@@ -429,7 +429,7 @@ public sealed class LayoutPlanner
             var grapheme = run.Graphemes[index];
             return new GeometryItem(run.NodeId, width, height, new[]
             {
-                new LocalGlyph(run.NodeId, index, grapheme.Text, grapheme.SourceRange, "vertical", new RectUm(0, 0, width, height))
+                new LocalGlyph(run.NodeId, index, grapheme.Text, grapheme.SourceRange, GlyphShapingDirections.Vertical, new RectUm(0, 0, width, height))
             });
         }
 
@@ -441,7 +441,7 @@ public sealed class LayoutPlanner
             for (var index = 0; index < run.Graphemes.Count; index++)
             {
                 var grapheme = run.Graphemes[index];
-                glyphs.Add(new LocalGlyph(run.NodeId, index, grapheme.Text, grapheme.SourceRange, "horizontal", new RectUm(width * index, 0, width, height)));
+                glyphs.Add(new LocalGlyph(run.NodeId, index, grapheme.Text, grapheme.SourceRange, GlyphShapingDirections.Horizontal, new RectUm(width * index, 0, width, height)));
             }
             return new GeometryItem(run.NodeId, width * run.Graphemes.Count, height, glyphs);
         }

@@ -43,7 +43,7 @@ public sealed class NativeGlyphMetricsSource : IGlyphMetricsSource
         var key = (profile.FontSha256, grapheme, shapingDirection);
         if (cache.TryGetValue(key, out var resolved)) return resolved;
 
-        bool vertical = shapingDirection == "vertical";
+        bool vertical = shapingDirection == GlyphShapingDirections.Vertical;
         var positions = face.Shape(
             grapheme,
             checked(profile.UnitsPerEm * 64),

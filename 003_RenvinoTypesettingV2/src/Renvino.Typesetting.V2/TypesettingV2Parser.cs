@@ -20,8 +20,7 @@ public static class TypesettingV2Parser
             throw new ArgumentOutOfRangeException(nameof(dialect), dialect, "알 수 없는 조판 dialect입니다.");
         }
 
-        var parser = new Parser(sourceText, dialect);
-        return parser.Parse();
+        return new Parser(sourceText, dialect).Parse();
     }
 
     private sealed class Parser
@@ -80,11 +79,11 @@ public static class TypesettingV2Parser
                     continue;
                 }
 
-                if ((_dialect == TypesettingDialects.RenvinoLegacyV1 && TryParseLegacy(i, end, inheritedWeight, out var legacyNode, out var nextIndex))
-                    || (_dialect == TypesettingDialects.FixedCellCompatV1 && TryParseCompat(i, end, inheritedWeight, out legacyNode, out nextIndex))
-                    || TryParseStructured(i, end, inheritedWeight, out legacyNode, out nextIndex))
+                if ((_dialect == TypesettingDialects.RenvinoLegacyV1 && TryParseLegacy(i, end, inheritedWeight, out var parsedNode, out var nextIndex))
+                    || (_dialect == TypesettingDialects.FixedCellCompatV1 && TryParseCompat(i, end, inheritedWeight, out parsedNode, out nextIndex))
+                    || TryParseStructured(i, end, inheritedWeight, out parsedNode, out nextIndex))
                 {
-                    nodes.Add(legacyNode!);
+                    nodes.Add(parsedNode!);
                     i = nextIndex;
                     continue;
                 }
@@ -110,37 +109,37 @@ public static class TypesettingV2Parser
             next = start;
             var token = _map[start].Text;
 
-            if (token == "<" && TryFindClosing(start, end, ">", out var superEnd))
+            if (token == "<" && TryFindClosing(start, end, ">", out var shrinkEnd))
             {
                 var nodeId = NextNodeId();
-                if (start + 1 < superEnd
+                if (start + 1 < shrinkEnd
                     && _map[start + 1].Text == "["
-                    && _map[superEnd - 1].Text == "]"
+                    && _map[shrinkEnd - 1].Text == "]"
                     && TryCreateCompound(
                         nodeId,
                         start + 1,
-                        superEnd,
+                        shrinkEnd,
                         start,
-                        superEnd + 1,
+                        shrinkEnd + 1,
                         "rows",
                         Scale(420, inheritedWeight),
                         "r",
                         horizontalChildren: true,
                         out node))
                 {
-                    next = superEnd + 1;
+                    next = shrinkEnd + 1;
                     return true;
                 }
 
-                node = CreateGlyphRun(nodeId, start + 1, superEnd, Scale(600, inheritedWeight), start, superEnd + 1);
-                next = superEnd + 1;
-                return superEnd > start + 1;
+                node = CreateGlyphRun(nodeId, start + 1, shrinkEnd, Scale(600, inheritedWeight), start, shrinkEnd + 1);
+                next = shrinkEnd + 1;
+                return shrinkEnd > start + 1;
             }
 
-            if (token == "{" && TryFindClosing(start, end, "}", out var circleEnd) && circleEnd > start + 1)
+            if (token == "{" && TryFindClosing(start, end, "}", out var enlargeEnd) && enlargeEnd > start + 1)
             {
-                node = CreateGlyphRun(NextNodeId(), start + 1, circleEnd, Scale(1_300, inheritedWeight), start, circleEnd + 1);
-                next = circleEnd + 1;
+                node = CreateGlyphRun(NextNodeId(), start + 1, enlargeEnd, Scale(1_300, inheritedWeight), start, enlargeEnd + 1);
+                next = enlargeEnd + 1;
                 return true;
             }
 
@@ -166,18 +165,18 @@ public static class TypesettingV2Parser
                 return false;
             }
 
-            if (token == ";" && TryFindClosing(start, end, ";", out var changeEnd))
+            if (token == ";" && TryFindClosing(start, end, ";", out var horizontalEnd))
             {
-                if (changeEnd > start + 1)
+                if (horizontalEnd > start + 1)
                 {
                     node = CreateHorizontalRun(
                         NextNodeId(),
                         start + 1,
-                        changeEnd,
+                        horizontalEnd,
                         inheritedWeight,
                         start,
-                        changeEnd + 1);
-                    next = changeEnd + 1;
+                        horizontalEnd + 1);
+                    next = horizontalEnd + 1;
                     return true;
                 }
             }
@@ -191,76 +190,76 @@ public static class TypesettingV2Parser
             next = start;
             var token = _map[start].Text;
 
-            if (token == "(" && TryFindClosing(start, end, ")", out var warichuEnd)
-                && warichuEnd == start + 2
+            if (token == "(" && TryFindClosing(start, end, ")", out var corporationMarkEnd)
+                && corporationMarkEnd == start + 2
                 && _map[start + 1].Text == "주")
             {
                 var nodeId = NextNodeId();
                 node = new AtomicGroupNode
                 {
                     NodeId = nodeId,
-                    SourceRange = _map.Range(start, warichuEnd + 1),
+                    SourceRange = _map.Range(start, corporationMarkEnd + 1),
                     RelativeWeightPermille = inheritedWeight,
                     Children =
                     [
-                        CreateGlyphRun(nodeId + "a1", start + 1, warichuEnd, NormalWeight, start + 1, warichuEnd),
+                        CreateGlyphRun(nodeId + "a1", start + 1, corporationMarkEnd, NormalWeight, start + 1, corporationMarkEnd),
                     ],
                 };
-                next = warichuEnd + 1;
+                next = corporationMarkEnd + 1;
                 return true;
             }
 
-            if (token == "{" && TryFindClosing(start, end, "}", out var kumihonEnd))
+            if (token == "{" && TryFindClosing(start, end, "}", out var columnsEnd))
             {
                 var nodeId = NextNodeId();
                 if (TryCreateCompound(
                     nodeId,
                     start,
-                    kumihonEnd + 1,
+                    columnsEnd + 1,
                     start,
-                    kumihonEnd + 1,
+                    columnsEnd + 1,
                     "columns",
                     inheritedWeight,
                     "c",
                     horizontalChildren: false,
                     out node))
                 {
-                    next = kumihonEnd + 1;
+                    next = columnsEnd + 1;
                     return true;
                 }
             }
 
-            if (token == "[" && TryFindClosing(start, end, "]", out var tateChuEnd) && tateChuEnd > start + 1)
+            if (token == "[" && TryFindClosing(start, end, "]", out var shrinkEnd) && shrinkEnd > start + 1)
             {
-                node = CreateGlyphRun(NextNodeId(), start + 1, tateChuEnd, Scale(750, inheritedWeight), start, tateChuEnd + 1);
-                next = tateChuEnd + 1;
+                node = CreateGlyphRun(NextNodeId(), start + 1, shrinkEnd, Scale(750, inheritedWeight), start, shrinkEnd + 1);
+                next = shrinkEnd + 1;
                 return true;
             }
 
-            if (token == "<" && TryFindClosing(start, end, ">", out var ruby) && ruby > start + 1)
+            if (token == "<" && TryFindClosing(start, end, ">", out var enlargeEnd) && enlargeEnd > start + 1)
             {
-                node = CreateGlyphRun(NextNodeId(), start + 1, ruby, Scale(1_200, inheritedWeight), start, ruby + 1);
-                next = ruby + 1;
+                node = CreateGlyphRun(NextNodeId(), start + 1, enlargeEnd, Scale(1_200, inheritedWeight), start, enlargeEnd + 1);
+                next = enlargeEnd + 1;
                 return true;
             }
 
-            if (token == ";" && TryFindClosing(start, end, ";", out var changeEnd) && changeEnd > start + 1)
+            if (token == ";" && TryFindClosing(start, end, ";", out var horizontalEnd) && horizontalEnd > start + 1)
             {
-                node = CreateHorizontalRun(NextNodeId(), start + 1, changeEnd, inheritedWeight, start, changeEnd + 1);
-                next = changeEnd + 1;
+                node = CreateHorizontalRun(NextNodeId(), start + 1, horizontalEnd, inheritedWeight, start, horizontalEnd + 1);
+                next = horizontalEnd + 1;
                 return true;
             }
 
-            if (token == "*" && TryFindClosing(start, end, "*", out var expansionEnd) && expansionEnd > start + 1)
+            if (token == "*" && TryFindClosing(start, end, "*", out var fillWidthEnd) && fillWidthEnd > start + 1)
             {
                 var nodeId = NextNodeId();
                 node = new FillWidthNode
                 {
                     NodeId = nodeId,
-                    SourceRange = _map.Range(start, expansionEnd + 1),
-                    Child = CreateGlyphRun(nodeId + "f1", start + 1, expansionEnd, inheritedWeight, start + 1, expansionEnd),
+                    SourceRange = _map.Range(start, fillWidthEnd + 1),
+                    Child = CreateGlyphRun(nodeId + "f1", start + 1, fillWidthEnd, inheritedWeight, start + 1, fillWidthEnd),
                 };
-                next = expansionEnd + 1;
+                next = fillWidthEnd + 1;
                 return true;
             }
 
