@@ -52,7 +52,9 @@ public class ParserTests
     [InlineData("[대표]", TypesettingDialects.RenvinoLegacyV1)]
     [InlineData("<가", TypesettingDialects.RenvinoLegacyV1)]
     [InlineData("<>", TypesettingDialects.RenvinoLegacyV1)]
+    [InlineData("가[대표]다", TypesettingDialects.RenvinoLegacyV1)]
     [InlineData("(가)", TypesettingDialects.FixedCellCompatV1)]
+    [InlineData("가(가)다", TypesettingDialects.FixedCellCompatV1)]
     [InlineData("<가>", TypesettingDialects.RenvinoStructuredV2)]
     public void Parse_KeepsUnrecognisedOpenersAsLiteralText(string text, string dialect)
     {
@@ -151,8 +153,20 @@ public class LayoutPlannerTests : IClassFixture<UnBatang>
         Assert.Equal(
             InkTop(plan.GlyphPlacements[1]) - InkBottom(plan.GlyphPlacements[0]),
             InkTop(plan.GlyphPlacements[2]) - InkBottom(plan.GlyphPlacements[1]));
-        Assert.All(plan.GlyphPlacements.Skip(1), placement => Assert.Equal(Printable, placement.ClipRectUm));
+        // The outer cells move onto the edges and clip to the printable area; the middle one, its ink centred
+        // with rounding on both signs, already sits evenly between them and keeps its own cell.
+        Assert.Equal([Printable, plan.GlyphPlacements[1].CellRectUm, Printable], plan.GlyphPlacements.Select(placement => placement.ClipRectUm));
         Assert.Equal(plan.GlyphPlacements.Select(placement => placement.CellRectUm), plan.GlyphHitTargets.Select(target => target.BoundsUm));
+
+        // The 5mm space scales ×3 to 15mm and weighs 15 000 against 1 000 for a gap with nothing between.
+        var spaced = Plan("가 나다", Request(GapPolicy.FitEnds)).GlyphPlacements;
+        var spaceGap = InkTop(spaced[1]) - InkBottom(spaced[0]);
+        Assert.Equal(15.0, spaceGap / (double)(InkTop(spaced[2]) - InkBottom(spaced[1])), 1);
+
+        // Spaces and two-line blocks keep their bounds as the compact plan names them.
+        Assert.Equal(
+            Plan("가 [나,다]", Request()).NodeBounds.Select(bounds => bounds.NodeId),
+            Plan("가 [나,다]", Request(GapPolicy.FitEnds)).NodeBounds.Select(bounds => bounds.NodeId));
     }
 
     [Fact]

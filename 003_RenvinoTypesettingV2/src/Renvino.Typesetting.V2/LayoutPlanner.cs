@@ -60,6 +60,7 @@ public sealed class LayoutPlanner
         var hitTargets = new List<GlyphHitTarget>();
         var bounds = new Dictionary<string, RectUm>(StringComparer.Ordinal);
         var itemRanges = new List<(int Start, int End)>();
+        var itemRects = new List<RectUm>();
         var itemCursor = cursorY;
         for (var itemIndex = 0; itemIndex < outer.Count; itemIndex++)
         {
@@ -70,6 +71,7 @@ public sealed class LayoutPlanner
             var itemX = request.PrintableRectUm.X + (request.PrintableRectUm.Width - scaledWidth) / 2;
             var itemRect = new RectUm(itemX, itemCursor, scaledWidth, scaledHeightForItem);
             AddBounds(bounds, item.NodeId, itemRect);
+            itemRects.Add(itemRect);
 
             foreach (var glyph in item.Glyphs)
             {
@@ -109,10 +111,17 @@ public sealed class LayoutPlanner
 
         if (request.GapPolicy == GapPolicy.FitEnds && placements.Count > 0)
         {
+            var unshifted = placements.ToArray();
             DistributeOuterInkAcrossPrintableEdges(placements, itemRanges, scaledHeights, request);
             hitTargets.Clear();
             hitTargets.AddRange(placements.Select(placement => new GlyphHitTarget(placement.Anchor, placement.CellRectUm)));
             bounds.Clear();
+            for (var itemIndex = 0; itemIndex < outer.Count; itemIndex++)
+            {
+                var (start, end) = itemRanges[itemIndex];
+                var shift = end > start ? placements[start].CellRectUm.Y - unshifted[start].CellRectUm.Y : 0;
+                AddBounds(bounds, outer[itemIndex].NodeId, itemRects[itemIndex] with { Y = itemRects[itemIndex].Y + shift });
+            }
             foreach (var placement in placements) AddBounds(bounds, placement.Anchor.NodeId, placement.CellRectUm);
         }
         AddBounds(bounds, root.NodeId, Union(bounds.Values));
@@ -168,7 +177,7 @@ public sealed class LayoutPlanner
         for (var index = 0; index + 1 < nonEmpty.Length; index++)
         {
             var skippedItems = nonEmpty[index + 1].ItemIndex - nonEmpty[index].ItemIndex - 1;
-            var skippedHeights = skippedItems > 0 ? skippedItems * 8333L : 1000L;
+            var skippedHeights = skippedItems > 0 ? itemHeights.Skip(nonEmpty[index].ItemIndex + 1).Take(skippedItems).Sum() : 1000L;
             gapWeights.Add(Math.Max(1, skippedHeights));
         }
 
@@ -324,7 +333,8 @@ public sealed class LayoutPlanner
     private static long MulDiv(long value, long multiplier, long divisor)
     {
         if (divisor == 0) throw new DivideByZeroException();
-        return checked(value * multiplier + divisor / 2) / divisor;
+        var product = checked(value * multiplier);
+        return product < 0 ? checked(-((-product + divisor / 2) / divisor)) : checked(product + divisor / 2) / divisor;
     }
 
     private static long MulDivSignedRounded(long value, long multiplier, long divisor)

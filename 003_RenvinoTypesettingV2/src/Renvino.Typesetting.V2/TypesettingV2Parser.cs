@@ -383,21 +383,28 @@ public static class TypesettingV2Parser
         private bool TryParseLegacyProbe(int index, int end)
         {
             var token = _map[index].Text;
-            return (token == "<" && TryFindClosing(index, end, ">", out _))
-                || (token == "{" && TryFindClosing(index, end, "}", out _))
-                || (token == "[" && TryFindClosing(index, end, "]", out _))
-                || (token == ";" && TryFindClosing(index, end, ";", out _));
+            return (token == "<" && TryFindClosing(index, end, ">", out var shrinkEnd) && shrinkEnd > index + 1)
+                || (token == "{" && TryFindClosing(index, end, "}", out var enlargeEnd) && enlargeEnd > index + 1)
+                || (token == "[" && TryFindClosing(index, end, "]", out var compoundEnd) && HasCompoundParts(index + 1, compoundEnd))
+                || (token == ";" && TryFindClosing(index, end, ";", out var horizontalEnd) && horizontalEnd > index + 1);
         }
 
         private bool TryParseCompatProbe(int index, int end)
         {
             var token = _map[index].Text;
-            return (token == "(" && TryFindClosing(index, end, ")", out _))
-                || (token == "{" && TryFindClosing(index, end, "}", out _))
-                || (token == "[" && TryFindClosing(index, end, "]", out _))
-                || (token == "<" && TryFindClosing(index, end, ">", out _))
-                || (token == ";" && TryFindClosing(index, end, ";", out _))
-                || (token == "*" && TryFindClosing(index, end, "*", out _));
+            return (token == "(" && TryFindClosing(index, end, ")", out var corporationMarkEnd)
+                    && corporationMarkEnd == index + 2 && _map[index + 1].Text == "주")
+                || (token == "{" && TryFindClosing(index, end, "}", out var columnsEnd) && HasCompoundParts(index + 1, columnsEnd))
+                || (token == "[" && TryFindClosing(index, end, "]", out var shrinkEnd) && shrinkEnd > index + 1)
+                || (token == "<" && TryFindClosing(index, end, ">", out var enlargeEnd) && enlargeEnd > index + 1)
+                || (token == ";" && TryFindClosing(index, end, ";", out var horizontalEnd) && horizontalEnd > index + 1)
+                || (token == "*" && TryFindClosing(index, end, "*", out var fillWidthEnd) && fillWidthEnd > index + 1);
+        }
+
+        private bool HasCompoundParts(int contentStart, int contentEnd)
+        {
+            var parts = SplitByComma(contentStart, contentEnd);
+            return parts.Count >= 2 && parts.All(part => part.Start != part.End);
         }
 
         private bool TryFindClosing(int start, int end, string closingToken, out int closingIndex)
